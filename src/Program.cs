@@ -102,7 +102,7 @@ namespace warp_patcher
             {
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 client.DownloadFileCompleted += (sender, e) => bDownloadCompleted = true;
-                client.DownloadFileAsync(new Uri("https://patch-server.example/data/WARP.zip"), strClientDownload);
+                client.DownloadFileAsync(new Uri(Environment.GetEnvironmentVariable("WARP_PATCH_URL") ?? "https://patch-server.example/data/WARP.zip"), strClientDownload);
             }
         }
 
