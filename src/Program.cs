@@ -36,7 +36,7 @@ namespace warp_patcher
             strClientDownload = strInstallPath + "WARP.zip";
             Console.WriteLine("Starting download.");
             StartDownload();
-            while (iDownloadProcess < 100 || !bDownloadCompleted)
+            while (iLastPercentage < 100 || !bDownloadCompleted)
             {
                 if(iLastPercentage < iDownloadProcess)
                 {
