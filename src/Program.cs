@@ -13,6 +13,7 @@ namespace warp_patcher
         static string strClientDownload = "";
         static int iLastPercentage = 0;
         static volatile bool bDownloadCompleted = false;
+        static Exception exDownloadError = null;
 
         static void Main(string[] args)
         {
@@ -36,7 +37,7 @@ namespace warp_patcher
             strClientDownload = strInstallPath + "WARP.zip";
             Console.WriteLine("Starting download.");
             StartDownload();
-            while (iLastPercentage < 100 || !bDownloadCompleted)
+            while (!bDownloadCompleted || (iLastPercentage < 100 && exDownloadError == null))
             {
                 if(iLastPercentage < iDownloadProcess)
                 {
@@ -66,6 +67,11 @@ namespace warp_patcher
                     }
                     Console.WriteLine(statusText);
                 }
+            }
+            if (exDownloadError != null)
+            {
+                Console.WriteLine("Download failed: " + exDownloadError.Message);
+                Environment.Exit(1);
             }
 
             string warpDir = strInstallPath + "WARP";
@@ -101,7 +107,7 @@ namespace warp_patcher
             using (var client = new WebClient())
             {
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
-                client.DownloadFileCompleted += (sender, e) => bDownloadCompleted = true;
+                client.DownloadFileCompleted += (sender, e) => { exDownloadError = e.Error; bDownloadCompleted = true; };
                 client.DownloadFileAsync(new Uri(Environment.GetEnvironmentVariable("WARP_PATCH_URL") ?? "https://patch-server.example/data/WARP.zip"), strClientDownload);
             }
         }
