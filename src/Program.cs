@@ -8,7 +8,7 @@ namespace warp_patcher
 {
     class Program
     {
-        static int iDownloadProcess = 0;
+        static volatile int iDownloadProcess = 0;
         static string strInstallPath = "";
         static string strClientDownload = "";
         static int iLastPercentage = 0;
