@@ -83,9 +83,10 @@ namespace warp_patcher
                     Directory.Delete(warpDir, true);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Console.WriteLine("Could not delete the old client: " + ex.Message);
+                Environment.Exit(1);
             }
             Console.WriteLine("Unzipping new client.");
             ZipFile.ExtractToDirectory(strClientDownload, strInstallPath);
